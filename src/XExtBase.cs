@@ -8,6 +8,7 @@ public delegate void OnExtVoidCallbackHandler();
 public enum XExtType
 {
     eExtType_Instance = 0,
+    eExtType_Instantiate = eExtType_Instance,
     eExtType_Singleton,
     eExtType_Wordy,
 }

@@ -219,7 +219,7 @@ public class XExtLoader : MonoBehaviour
             }
             else
             {
-                Resources.UnloadAsset(loadState.mSingletonResult);
+                Resources.UnloadAsset((UnityEngine.Object)loadState.mSingletonResult);
             }
 
             loadState.mSingletonResult = null;
@@ -575,7 +575,7 @@ public class XExtLoader : MonoBehaviour
     public object GetInstResult(XExtLoadState loadState)
     {
         // Gives null if the main asset is not a GameObject.
-        GameObject obj = GameObject.Instantiate(loadState.mSingletonResult) as GameObject;
+        GameObject obj = GameObject.Instantiate((UnityEngine.Object)loadState.mSingletonResult) as GameObject;
         return obj;
     }
 }

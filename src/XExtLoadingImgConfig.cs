@@ -2,6 +2,7 @@ using LitJson;
 using System;
 using System.Text;
 using UnityEngine;
+using Analyze90;
 
 internal class XExtLoadingImgConfig
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using LitJson;
 using UnityEngine;
+using Analyze90;
 
 /// <summary>
 /// Holds the gateway URL and channel codes read from the local platform table, and the update and

@@ -220,7 +220,7 @@ public partial class XExtUIManager {
 
 		// The window prefab is instanced only after all its textures and preload atlases are
 		// ready, because the Restore steps below bind to them.
-		XExtLoadResult result2 = XExtLoader.Inst.Load(path, XExtType.eExtType_Instance);
+		XExtLoadResult result2 = XExtLoader.Inst.Load(path, XExtType.eExtType_Instantiate);
 		while (!result2.mFinished) {
 			yield return null;
 		}

@@ -220,9 +220,9 @@ public class XLauncher : MonoBehaviour
         if (mUIManager.mIsReady)
         {
             if (mExtLoadingState == null)
-                mExtLoadingState = mUIManager.AsyncLoadUI("Loading");
+                mExtLoadingState = mUIManager.AsyncLoadUI("Loading", false);
             if (mExtUpdatePanelState == null)
-                mExtUpdatePanelState = mUIManager.AsyncLoadUI("UpdatePanel");
+                mExtUpdatePanelState = mUIManager.AsyncLoadUI("UpdatePanel", false);
         }
         if (!mExtLogo.mIsReady || !mUIManager.mIsReady ||
         	ExtLoading == null || ExtUpdatePanel == null || 
