@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>The stand-in game server on a free loopback port, serving a copy of its default folder.</summary>
+public sealed class TestServer : IDisposable
+{
+    readonly Process mProcess;
+    readonly StringBuilder mOutput = new StringBuilder();
+
+    public int Port { get; private set; }
+    public string Root { get; private set; }
+
+    public TestServer()
+    {
+        Root = Support.TempDir();
+        Support.CopyDir(Path.Combine(Support.Bin, "www"), Root);
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        string reply = Path.Combine(Root, "client_init.json");
+        File.WriteAllText(reply, File.ReadAllText(reply).Replace(":8090", ":" + Port));
+        mProcess = Support.Mono("GameServer.exe", Port + " " + Root, mOutput);
+        Assert.True(Support.Wait(() => Output.Contains("game server on"), 10), Output);
+    }
+
+    public string Output { get { lock (mOutput) return mOutput.ToString(); } }
+
+    public void Dispose()
+    {
+        mProcess.Kill();
+        mProcess.WaitForExit();
+    }
+}
+
+public static class Support
+{
+    public static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+    public static string TempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "launcher-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    public static void CopyDir(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, file.Substring(from.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
+        }
+    }
+
+    /// <summary>A persistent data folder whose platform table points the gate at the test server.</summary>
+    public static string Persistent(int port)
+    {
+        string dir = TempDir();
+        string table = "setting/logininfo/platform.bytes";
+        Directory.CreateDirectory(Path.Combine(dir, "setting/logininfo"));
+        File.WriteAllText(Path.Combine(dir, table), File.ReadAllText(Path.Combine(Bin, "StreamingAssets", table)).Replace(":8090", ":" + port));
+        return dir;
+    }
+
+    public static Process Mono(string exe, string args, StringBuilder output)
+    {
+        ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Bin, exe) + " " + args);
+        info.UseShellExecute = false;
+        info.RedirectStandardOutput = true;
+        info.RedirectStandardError = true;
+        Process process = Process.Start(info);
+        DataReceivedEventHandler collect = (sender, e) => { lock (output) output.AppendLine(e.Data); };
+        process.OutputDataReceived += collect;
+        process.ErrorDataReceived += collect;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    /// <summary>Runs the player as its own process on the persistent folder; returns its exit code.</summary>
+    public static int RunPlayer(string persistent, StringBuilder output)
+    {
+        Process process = Mono("Player.exe", persistent, output);
+        Assert.True(process.WaitForExit(120000), output.ToString());
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    public static bool Wait(Func<bool> condition, double seconds)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.Elapsed.TotalSeconds > seconds) return false;
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+}
+
+/// <summary>
+/// Runs the launcher as the player starts it, in an AppDomain of its own so that its statics start
+/// clean, and runs a scenario there that steps the frames and looks at the launcher's state.
+/// </summary>
+public class Sandbox : MarshalByRefObject
+{
+    public static void Run(string persistent, Action scenario, string streamingAssets = null)
+    {
+        AppDomainSetup setup = new AppDomainSetup();
+        setup.ApplicationBase = Support.Bin;
+        AppDomain domain = AppDomain.CreateDomain("launcher", null, setup);
+        try
+        {
+            Sandbox remote = (Sandbox)domain.CreateInstanceAndUnwrap(typeof(Sandbox).Assembly.FullName, typeof(Sandbox).FullName);
+            remote.Execute(persistent, streamingAssets ?? Path.Combine(Support.Bin, "StreamingAssets"), scenario);
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+        }
+    }
+
+    public void Execute(string persistent, string streamingAssets, Action scenario)
+    {
+        try
+        {
+            Program.Setup(persistent, streamingAssets);
+            Application.LoadLevel(0);
+            scenario();
+        }
+        catch (Exception e)
+        {
+            throw new Exception(e.ToString());
+        }
+    }
+
+    /// <summary>Runs frames until the condition holds.</summary>
+    public static void Until(Func<bool> condition, double seconds = 30)
+    {
+        Assert.True(Host.Run(condition, seconds), "timed out");
+    }
+}
