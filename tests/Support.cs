@@ -115,7 +115,10 @@ public static class Support
 /// </summary>
 public class Sandbox : MarshalByRefObject
 {
-    public static void Run(string persistent, Action scenario, string streamingAssets = null)
+    /// <summary>The data handed to the scenario.</summary>
+    public static string Data;
+
+    public static void Run(string persistent, Action scenario, string data = null, string streamingAssets = null)
     {
         AppDomainSetup setup = new AppDomainSetup();
         setup.ApplicationBase = Support.Bin;
@@ -123,7 +126,7 @@ public class Sandbox : MarshalByRefObject
         try
         {
             Sandbox remote = (Sandbox)domain.CreateInstanceAndUnwrap(typeof(Sandbox).Assembly.FullName, typeof(Sandbox).FullName);
-            remote.Execute(persistent, streamingAssets ?? Path.Combine(Support.Bin, "StreamingAssets"), scenario);
+            remote.Execute(persistent, streamingAssets ?? Path.Combine(Support.Bin, "StreamingAssets"), scenario, data);
         }
         finally
         {
@@ -131,10 +134,11 @@ public class Sandbox : MarshalByRefObject
         }
     }
 
-    public void Execute(string persistent, string streamingAssets, Action scenario)
+    public void Execute(string persistent, string streamingAssets, Action scenario, string data)
     {
         try
         {
+            Data = data;
             Program.Setup(persistent, streamingAssets);
             Application.LoadLevel(0);
             scenario();
