@@ -39,6 +39,7 @@ public class XExtRemoteSetting
     public bool ReportDataEnabled { get; private set; }
     public string ReportDefaultUrl { get; private set; }
     public string ReportBoardContent { get; private set; }
+    public string BIUrl { get; private set; }
 
     private static int mMainQdCode;
     private static int mSubQdCode;
@@ -188,6 +189,7 @@ public class XExtRemoteSetting
             ReportDefaultUrl = null;
             Debug.Log("Failed to parse log url info");
         }
+        BIUrl = jsonData.Keys.Contains("biUrl") ? jsonData["biUrl"].ToString() : null;
         // The returned JSON adds the platform name and gateway URL under underscore-prefixed keys.
         jsonData["_platformName"] = PlatformName;
         jsonData["_gateUrl"] = GateUrl;

@@ -36,7 +36,8 @@ public class XExtReportManager
     {
         get
         {
-            return "http://bi-transfer.example/index.php?";
+            // The client_init reply may point BI hits elsewhere; the fixed host is the default.
+            return XExtRemoteSetting.Inst.BIUrl ?? "http://bi-transfer.example/index.php?";
         }
     }
 

@@ -89,12 +89,10 @@ public class XLauncher : MonoBehaviour
 	
 	void Start()
 	{	
+        Application.logMessageReceived += OnHandleUnityLog;
         XExtCompatibilityProxy.Inst.IsWifiConnected();
         gameObject.AddComponent<HideAndroidButtons>();
 		ModuleSetup();
-#if UNITY_ANDROID
-        XExtCompatibilityProxy.Inst.ReportCrashLogFile();
-#endif
 		mNeedUpdate = false;
    		mState = XLauncherState.eState_Preload;
 		mStateFuncs[(int)XLauncherState.eState_Preload] = this.Preload;
@@ -388,6 +386,10 @@ public class XLauncher : MonoBehaviour
             }
             
             mClientInitResult = XExtRemoteSetting.Inst.Init(result);
+#if UNITY_ANDROID
+            // The crash logs can only be sent once client_init has given the report URL.
+            XExtCompatibilityProxy.Inst.ReportCrashLogFile();
+#endif
 
 			XExtReportManager.OnLauchGame();
 
@@ -617,6 +619,16 @@ public class XLauncher : MonoBehaviour
 
 	public static void LogToFile(string logFile, string szMsg, bool append = true )
 	{
+		string path = GetLogPath(logFile);
+		CreatePathIfNeed(Path.GetDirectoryName(path));
+		if (append)
+		{
+			File.AppendAllText(path, szMsg);
+		}
+		else
+		{
+			File.WriteAllText(path, szMsg);
+		}
 	}
 	
 	public static string GetLogPath(string logFile)

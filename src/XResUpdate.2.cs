@@ -742,6 +742,7 @@ public class XResUpdate
             if (!string.IsNullOrEmpty(breakpointDownload.error))
             {
                 SetProgress(0, XExtTextIndexSetting.Inst.GetTextContentByStringKey("XResUpdate_6"));
+                callback(false, downloadError);
                 yield break;
             }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using UnityEngine;
 using Xunit;
 
 public class LaunchTests
@@ -10,6 +11,8 @@ public class LaunchTests
         using (TestServer server = new TestServer())
         {
             string persistent = Support.Persistent(server.Port);
+            Directory.CreateDirectory(Path.Combine(persistent, "ErrorLog"));
+            File.WriteAllText(Path.Combine(persistent, "ErrorLog/Crash-1.log"), "native crash at 0xdead");
             StringBuilder first = new StringBuilder();
             Assert.Equal(0, Support.RunPlayer(persistent, first));
             string output = first.ToString();
@@ -20,6 +23,8 @@ public class LaunchTests
             Assert.Equal("1.0.2", File.ReadAllText(Path.Combine(persistent, "update/bundle_version.txt")));
             Assert.StartsWith("amount:1,", File.ReadAllText(Path.Combine(persistent, "update/local.info")));
             Assert.False(File.Exists(Path.Combine(persistent, "update.pack")));
+            Assert.Contains("url_request:http://127.0.0.1:" + server.Port + "/client_init", File.ReadAllText(Path.Combine(persistent, "logs/game.log")));
+            Assert.False(Directory.Exists(Path.Combine(persistent, "ErrorLog")));
 
             StringBuilder second = new StringBuilder();
             Assert.Equal(0, Support.RunPlayer(persistent, second));
@@ -27,10 +32,48 @@ public class LaunchTests
             Assert.Contains("XMain started", second.ToString());
 
             string reports = server.Output;
+            Assert.Contains("\"at\":\"crush\",\"msg\":\"ctime=", reports);
+            Assert.Contains("native crash at 0xdead", reports);
             Assert.Contains("\"at\":\"Launch\",\"msg\":\"ver=1|", reports);
             Assert.Contains("\"at\":\"check_version\",\"msg\":\"version=1\"", reports);
             Assert.Contains("\"at\":\"check_version_succeed\",\"msg\":\"version=1|ser_version=2|reason=unpack_ok\"", reports);
             Assert.Contains("\"at\":\"check_version_succeed\",\"msg\":\"version=2|ser_version=2|reason=skip\"", reports);
         }
+    }
+
+    [Fact]
+    public void JapanPlatformsSendBIHitsToTheAddressClientInitGives()
+    {
+        using (TestServer server = new TestServer())
+        {
+            Assert.Equal(0, Support.RunPlayer(Support.Persistent(server.Port, "japan_test"), new StringBuilder()));
+            Assert.Contains("GET /bi?appid=YOUR_BI_APP_ID_ANDROID&ip=", server.Output);
+            Assert.Contains("&action=Launch&v1=%7Bver:1,", server.Output);
+        }
+    }
+
+    [Fact]
+    public void FailedDownloadOpensTheFailedPanelWhoseRetryDownloadsAgain()
+    {
+        using (TestServer server = new TestServer())
+        {
+            string zip = Path.Combine(server.Root, "update/Android_1_2.zip");
+            File.Move(zip, zip + ".away");
+            Sandbox.Run(Support.Persistent(server.Port), RetryFailedDownload, zip);
+        }
+    }
+
+    static void RetryFailedDownload()
+    {
+        Sandbox.Until(() => XLauncher.Inst.mExtUpdatePanel != null && XLauncher.Inst.mExtUpdatePanel.gameObject.activeSelf);
+        Transform panel = XLauncher.Inst.mExtUpdatePanel.transform;
+        Assert.Equal(XExtTextIndexSetting.Inst.GetTextContentByStringKey("XResUpdate_6"), panel.Find("Msg/content").GetComponent<UILabel>().text);
+        Assert.True(panel.Find("Msg/RetryBtn").gameObject.activeSelf);
+
+        File.Move(Sandbox.Data + ".away", Sandbox.Data);
+        GameObject retry = panel.Find("Msg/RetryBtn").gameObject;
+        UIEventListener.Get(retry).onClick(retry);
+        Sandbox.Until(Program.LauncherEnded);
+        Assert.Equal("1.0.2", File.ReadAllText(Path.Combine(Application.persistentDataPath, "update/bundle_version.txt")));
     }
 }

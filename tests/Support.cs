@@ -64,12 +64,12 @@ public static class Support
     }
 
     /// <summary>A persistent data folder whose platform table points the gate at the test server.</summary>
-    public static string Persistent(int port)
+    public static string Persistent(int port, string platform = "android_test")
     {
         string dir = TempDir();
         string table = "setting/logininfo/platform.bytes";
         Directory.CreateDirectory(Path.Combine(dir, "setting/logininfo"));
-        File.WriteAllText(Path.Combine(dir, table), File.ReadAllText(Path.Combine(Bin, "StreamingAssets", table)).Replace(":8090", ":" + port));
+        File.WriteAllText(Path.Combine(dir, table), File.ReadAllText(Path.Combine(Bin, "StreamingAssets", table)).Replace(":8090", ":" + port).Replace("android_test", platform));
         return dir;
     }
 
