@@ -97,6 +97,32 @@ public static class Support
         return process.ExitCode;
     }
 
+    /// <summary>Writes a zip of the files (name, content, ...) and its .info beside it, in the server's update folder.</summary>
+    public static void Package(string root, string name, string info, params string[] files)
+    {
+        string zip = Path.Combine(root, "update", name + ".zip");
+        using (ICSharpCode.SharpZipLib.Zip.ZipOutputStream stream = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(zip)))
+        {
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                stream.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry(files[i]));
+                byte[] data = Encoding.UTF8.GetBytes(files[i + 1]);
+                stream.Write(data, 0, data.Length);
+            }
+        }
+        File.WriteAllText(Path.Combine(root, "update", name + ".info"), info + ",packsize:" + new FileInfo(zip).Length);
+    }
+
+    public static int Count(string text, string part)
+    {
+        return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
+    }
+
+    public static void Replace(string file, string from, string to)
+    {
+        File.WriteAllText(file, File.ReadAllText(file).Replace(from, to));
+    }
+
     public static bool Wait(Func<bool> condition, double seconds)
     {
         Stopwatch watch = Stopwatch.StartNew();
@@ -147,6 +173,43 @@ public class Sandbox : MarshalByRefObject
         {
             throw new Exception(e.ToString());
         }
+    }
+
+    /// <summary>Runs frames until the update panel is shown, and gives it.</summary>
+    public static Transform Panel()
+    {
+        Until(() => XLauncher.Inst.mExtUpdatePanel != null && XLauncher.Inst.mExtUpdatePanel.gameObject.activeSelf);
+        return XLauncher.Inst.mExtUpdatePanel.transform;
+    }
+
+    public static void AssertPanel(string key, params object[] args)
+    {
+        string shown = PanelText();
+        Assert.Equal(Text(key, args), shown);
+    }
+
+    /// <summary>A scenario: the update panel shows the text whose key is the data.</summary>
+    public static void ShowsPanel()
+    {
+        AssertPanel(Data);
+    }
+
+    public static string PanelText()
+    {
+        return Panel().Find("Msg/content").GetComponent<UILabel>().text;
+    }
+
+    /// <summary>Clicks a button of the update panel, as NGUI would.</summary>
+    public static void Click(string button)
+    {
+        GameObject go = Panel().Find("Msg/" + button).gameObject;
+        Assert.True(go.activeSelf, button);
+        UIEventListener.Get(go).onClick(go);
+    }
+
+    public static string Text(string key, params object[] args)
+    {
+        return XExtTextIndexSetting.Inst.GetTextContentByStringKey(key, args);
     }
 
     /// <summary>Runs frames until the condition holds.</summary>
