@@ -568,7 +568,7 @@ public class XExtReportManager
 
     public static void OnServerlistSuccess()
     {
-        ReportData(XExtActionType.DownloadNoticeSuccess, true);
+        ReportData(XExtActionType.DownloadServerScuccess, true);
     }
 
     public static void OnSelectServer(int select_sid)

@@ -34,9 +34,8 @@ public class GateTests
             Support.Replace(Path.Combine(unresolved, "setting/logininfo/platform.bytes"), "127.0.0.1:" + server.Port, "nosuchhost.invalid");
             Sandbox.Run(unresolved, Sandbox.ShowsPanel, "XExtUpdatePanel_8");
 
-            TestServer closed = new TestServer();
-            closed.Dispose();
-            Sandbox.Run(Support.Persistent(closed.Port), Sandbox.ShowsPanel, "XExtUpdatePanel_7");
+            int closed = Support.ClosedPort();
+            Sandbox.Run(Support.Persistent(closed), Sandbox.ShowsPanel, "XExtUpdatePanel_7");
         }
     }
 

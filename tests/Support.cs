@@ -23,10 +23,7 @@ public sealed class TestServer : IDisposable
     {
         Root = Support.TempDir();
         Support.CopyDir(Path.Combine(Support.Bin, "www"), Root);
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = Support.ClosedPort();
         string reply = Path.Combine(Root, "client_init.json");
         File.WriteAllText(reply, File.ReadAllText(reply).Replace(":8090", ":" + Port));
         mProcess = Support.Mono("GameServer.exe", Port + " " + Root, mOutput);
@@ -71,6 +68,16 @@ public static class Support
         Directory.CreateDirectory(Path.Combine(dir, "setting/logininfo"));
         File.WriteAllText(Path.Combine(dir, table), File.ReadAllText(Path.Combine(Bin, "StreamingAssets", table)).Replace(":8090", ":" + port).Replace("android_test", platform));
         return dir;
+    }
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int ClosedPort()
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     public static Process Mono(string exe, string args, StringBuilder output)
