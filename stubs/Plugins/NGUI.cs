@@ -1,4 +1,4 @@
-// Stand-in for NGUI: the members the launcher scripts use. Nothing is drawn.
+// Stand-in for NGUI: the members the launcher scripts use. Nothing is drawn; label texts are printed.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -39,9 +39,20 @@ public class UILabel : MonoBehaviour
 {
     public static Dictionary<string, string> id2StrDic = new Dictionary<string, string>();
 
-    public string text = string.Empty;
+    string mText = string.Empty;
     public Font trueTypeFont;
     public int fontSize;
+
+    /// <summary>Nothing is drawn: a text that changes is printed instead.</summary>
+    public string text
+    {
+        get { return mText; }
+        set
+        {
+            if (value != mText) System.Console.WriteLine("[{0}] {1}", name, value);
+            mText = value;
+        }
+    }
 }
 
 public class UIAnchor : MonoBehaviour
