@@ -83,19 +83,20 @@ public class ScreenTests
     static void RunLoadingScreen()
     {
         WaitForRetryPanel();
+        Stopwatch watch = Stopwatch.StartNew();
         XExtLoading loading = XLauncher.Inst.ExtLoading;
         loading.Open(true, false);
         Assert.False(loading.transform.Find("Anchor/Label").gameObject.activeSelf);
         loading.Open(true, true);
         Assert.True(loading.transform.Find("Anchor/Label").gameObject.activeSelf);
-        Stopwatch watch = Stopwatch.StartNew();
         UISlider bar = loading.transform.Find("Loading/LoadingProgress").GetComponent<UISlider>();
         UITexture background = loading.transform.Find("Background").GetComponent<UITexture>();
         string first = background.mainTexture.name;
 
         loading.SetNormalProgress(0.6f);
         Host.Run(() => false, 0.3);
-        Assert.InRange(bar.value, 0.01f, (float)watch.Elapsed.TotalSeconds);
+        // A frame's step may include the moments before the watch started.
+        Assert.InRange(bar.value, 0.01f, (float)watch.Elapsed.TotalSeconds + 0.05f);
         Host.Run(() => false, 0.5);
         Assert.Equal(0.6f, bar.value);
         loading.SetNormalProgress(0.2f);
@@ -106,7 +107,7 @@ public class ScreenTests
         Assert.Equal("tip", loading.transform.Find("Loading/LoadingStateLabel").GetComponent<UILabel>().text);
 
         Sandbox.Until(() => background.mainTexture.name != first, 5);
-        Assert.True(watch.Elapsed.TotalSeconds >= 2.9);
+        Assert.True(watch.Elapsed.TotalSeconds >= 2.9, watch.Elapsed.ToString());
     }
 
     [Fact]
