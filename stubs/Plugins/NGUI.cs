@@ -90,7 +90,6 @@ public class UIEventListener : MonoBehaviour
     public enum eLockType { OnClick }
 
     public static float LastClickTime;
-    static HashSet<eLockType> sLocks = new HashSet<eLockType>();
 
     public VoidDelegate onClick;
 
@@ -100,8 +99,8 @@ public class UIEventListener : MonoBehaviour
         return listener != null ? listener : go.AddComponent<UIEventListener>();
     }
 
+    /// <summary>Nothing here takes a global click lock, so there is nothing to release.</summary>
     public static void UnlockGlobal(eLockType type)
     {
-        sLocks.Remove(type);
     }
 }

@@ -46,17 +46,11 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) { mValues[name] = value; }
         public Texture GetTexture(string name) { return Get<Texture>(name, null); }
         public void SetColor(string name, Color value) { mValues[name] = value; }
-        public Color GetColor(string name) { return Get(name, new Color()); }
         public void SetFloat(string name, float value) { mValues[name] = value; }
-        public float GetFloat(string name) { return Get(name, 0f); }
         public void SetVector(string name, Vector4 value) { mValues[name] = value; }
-        public Vector4 GetVector(string name) { return Get(name, new Vector4()); }
         public void SetMatrix(string name, Matrix4x4 value) { mValues[name + "#matrix"] = value; }
-        public Matrix4x4 GetMatrix(string name) { return Get(name + "#matrix", Matrix4x4.identity); }
         public void SetTextureOffset(string name, Vector2 value) { mValues[name + "#offset"] = value; }
-        public Vector2 GetTextureOffset(string name) { return Get(name + "#offset", Vector2.zero); }
         public void SetTextureScale(string name, Vector2 value) { mValues[name + "#scale"] = value; }
-        public Vector2 GetTextureScale(string name) { return Get(name + "#scale", Vector2.one); }
     }
 
     public class Mesh : Object
@@ -77,7 +71,6 @@ namespace UnityEngine
                 if (sharedMesh == null) sharedMesh = new Mesh();
                 return sharedMesh;
             }
-            set { sharedMesh = value; }
         }
     }
 
@@ -116,7 +109,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public bool orthographic = true;
         public float orthographicSize = 5f;
 
         /// <summary>For an orthographic camera: the screen point mapped onto the camera's view, z in front of it.</summary>
@@ -139,7 +131,6 @@ namespace UnityEngine
         public static Vector2 up { get { return new Vector2(0, 1); } }
         public static Vector2 right { get { return new Vector2(1, 0); } }
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
-        public override string ToString() { return string.Format("({0:F1}, {1:F1})", x, y); }
     }
 
     public struct Vector3
@@ -152,7 +143,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static implicit operator Vector4(Vector3 v) { return new Vector4(v.x, v.y, v.z, 0); }
-        public override string ToString() { return string.Format("({0:F1}, {1:F1}, {2:F1})", x, y, z); }
     }
 
     public struct Vector4
@@ -200,6 +190,5 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white { get { return new Color(1, 1, 1); } }
         public static Color black { get { return new Color(0, 0, 0); } }
-        public override string ToString() { return string.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a); }
     }
 }

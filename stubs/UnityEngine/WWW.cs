@@ -23,11 +23,9 @@ namespace UnityEngine
 
         public WWW(string url, byte[] postData)
         {
-            this.url = url;
             Task.Run(() => Load(url, postData));
         }
 
-        public string url { get; private set; }
         public bool isDone { get { return mDone; } }
         public string error { get { return mDone ? mError : null; } }
         public byte[] bytes { get { return mBytes; } }
@@ -225,6 +223,5 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public byte[] bytes { get; internal set; }
-        public string text { get { return Encoding.UTF8.GetString(bytes); } }
     }
 }
