@@ -25,11 +25,8 @@ namespace UnityEngine
 
         protected static Type FindClass(string className)
         {
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type type = assembly.GetType(className);
-                if (type != null) return type;
-            }
+            Type type = Host.FindType(className);
+            if (type != null) return type;
             throw new AndroidJavaException("java.lang.ClassNotFoundException: " + className);
         }
 

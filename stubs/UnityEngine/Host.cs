@@ -17,6 +17,17 @@ namespace UnityEngine
         internal static int mLevelToLoad = -1;
         internal static readonly Stopwatch mClock = Stopwatch.StartNew();
 
+        /// <summary>A type of that full name among the loaded assemblies, or null.</summary>
+        internal static Type FindType(string fullName)
+        {
+            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type type = assembly.GetType(fullName);
+                if (type != null) return type;
+            }
+            return null;
+        }
+
         /// <summary>The scene builder that Application.LoadLevel(index) runs.</summary>
         public static void RegisterLevel(int index, Action builder)
         {

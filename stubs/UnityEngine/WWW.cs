@@ -102,8 +102,6 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        static Dictionary<string, Type> sTypes = new Dictionary<string, Type>();
-
         internal AssetBundle(byte[] data)
         {
             string text = Encoding.UTF8.GetString(data).TrimStart('\uFEFF', ' ', '\r', '\n', '\t');
@@ -162,15 +160,8 @@ namespace UnityEngine
 
         static Type FindType(string name)
         {
-            Type type;
-            if (sTypes.TryGetValue(name, out type)) return type;
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                type = assembly.GetType(name) ?? assembly.GetType("UnityEngine." + name);
-                if (type != null) break;
-            }
+            Type type = Host.FindType(name) ?? Host.FindType("UnityEngine." + name);
             if (type == null) throw new Exception("AssetBundle: unknown type " + name);
-            sTypes[name] = type;
             return type;
         }
 
