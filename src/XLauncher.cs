@@ -232,8 +232,6 @@ public class XLauncher : MonoBehaviour
 		mState = XLauncherState.eState_Wait;
 
 		TryUpdate();
-
-		WriteFirstOpenGame();
 	}
 
 	void Wait()
@@ -392,6 +390,8 @@ public class XLauncher : MonoBehaviour
 #endif
 
 			XExtReportManager.OnLauchGame();
+
+			WriteFirstOpenGame();
 
 		 	XExtReportManager.OnDownloadNoticeSucceed();
 

@@ -25,6 +25,8 @@ public class LaunchTests
             Assert.False(File.Exists(Path.Combine(persistent, "update.pack")));
             Assert.Contains("url_request:http://127.0.0.1:" + server.Port + "/client_init", File.ReadAllText(Path.Combine(persistent, "logs/game.log")));
             Assert.False(Directory.Exists(Path.Combine(persistent, "ErrorLog")));
+            Assert.True(Support.Wait(() => server.Output.Contains("|first_time=True|"), 10), server.Output);
+            string firstReports = server.Output;
 
             StringBuilder second = new StringBuilder();
             Assert.Equal(0, Support.RunPlayer(persistent, second));
@@ -32,6 +34,7 @@ public class LaunchTests
             Assert.Contains("XMain started", second.ToString());
 
             string reports = server.Output;
+            Assert.Contains("|first_time=False|", reports.Substring(firstReports.Length));
             Assert.Contains("\"at\":\"crush\",\"msg\":\"ctime=", reports);
             Assert.Contains("native crash at 0xdead", reports);
             Assert.Contains("\"at\":\"Launch\",\"msg\":\"ver=1|", reports);
