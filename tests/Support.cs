@@ -25,7 +25,7 @@ public sealed class TestServer : IDisposable
         Support.CopyDir(Path.Combine(Support.Bin, "www"), Root);
         Port = Support.ClosedPort();
         string reply = Path.Combine(Root, "client_init.json");
-        File.WriteAllText(reply, File.ReadAllText(reply).Replace(":8090", ":" + Port));
+        Support.Replace(reply, ":8090", ":" + Port);
         mProcess = Support.Mono("GameServer.exe", Port + " " + Root, mOutput);
         Assert.True(Support.Wait(() => Output.Contains("game server on"), 10), Output);
     }
