@@ -66,6 +66,7 @@ public class XAndroidDllLoader : MonoBehaviour
         if (start_type == null)
         {
             Debug.LogError("XAndroidDllLoader could not GetType XMain");
+            return;
         }
         MethodInfo mi = start_type.GetMethod("SetClientInitResult");
         mi.Invoke(null, new object[] { s });  
@@ -83,6 +84,7 @@ public class XAndroidDllLoader : MonoBehaviour
         if (!string.IsNullOrEmpty(dllWWW.error))
         {
             Debug.LogError(dllWWW.error);
+            dllWWW.Dispose();
             yield break;
         }
 
@@ -98,6 +100,9 @@ public class XAndroidDllLoader : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError(e.Message);
+            assetBundle.Unload(true);
+            dllWWW.Dispose();
+            yield break;
         }
 
         SetUserDynamicAssembly(lostPlanetAssembly);
@@ -106,6 +111,7 @@ public class XAndroidDllLoader : MonoBehaviour
 
         Resources.UnloadAsset(lostPlanetDll);
         assetBundle.Unload(true);
+        dllWWW.Dispose();
     }
     private void SetUserDynamicAssembly(Assembly lostPlanetAssembly)
     {

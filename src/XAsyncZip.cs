@@ -237,16 +237,27 @@ public class XAsyncZip
 		while (continueRunning_ && enumerator.MoveNext()) 
 		{
 			ZipEntry entry = ((ZipEntry)enumerator.Current);
-			if (entry.IsFile)
+			try
 			{
-				if (directoryFilter_.IsMatch(Path.GetDirectoryName(entry.Name)) && fileFilter_.IsMatch(entry.Name))
+				if (entry.IsFile)
+				{
+					if (directoryFilter_.IsMatch(Path.GetDirectoryName(entry.Name)) && fileFilter_.IsMatch(entry.Name))
+					{
+						ExtractEntry(entry);
+					}
+				}
+				else if (entry.IsDirectory && directoryFilter_.IsMatch(entry.Name) && CreateEmptyDirectories)
 				{
 					ExtractEntry(entry);
 				}
 			}
-			else if (entry.IsDirectory && directoryFilter_.IsMatch(entry.Name) && CreateEmptyDirectories)
+			catch (Exception e)
 			{
-				ExtractEntry(entry);
+				// 写入失败，关闭文件并置错误标志，返回
+				Debug.LogError(e.Message);
+				errorStop = true;
+				zipFile_.Close();
+				yield break;
 			}
 			if (asyncExtractZipProgress_ != null)
 			{

@@ -38,7 +38,10 @@ public class XBreakpointDownload
             {
                 request = (HttpWebRequest)WebRequest.Create(uri);
                 requestGetCount = (HttpWebRequest)WebRequest.Create(uri);
-                contentLength = requestGetCount.GetResponse().ContentLength;
+                using (WebResponse countResponse = requestGetCount.GetResponse())
+                {
+                    contentLength = countResponse.ContentLength;
+                }
             }
             catch (Exception ex)
             {
@@ -50,6 +53,7 @@ public class XBreakpointDownload
                 }
                 error = ex.Message;
                 Debug.LogError(ex.ToString());
+                ReleaseRequest(true);
                 yield break;
             }
             break;
@@ -90,14 +94,25 @@ public class XBreakpointDownload
 
         if (lStartPos > 0)
         {
-            request.AddRange((int)lStartPos);
+            request.AddRange(lStartPos);
             Debug.Log(lStartPos);
         }
 
         // 设置参数
         mTotalBytes = contentLength;
         mDownloadedBytes = lStartPos;
-        webResponse = request.GetResponse();
+        try
+        {
+            webResponse = request.GetResponse();
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            Debug.LogError(ex.ToString());
+            ReleaseRequest(true);
+            fs.Close();
+            yield break;
+        }
         netStream = webResponse.GetResponseStream();
         int stepLength = 102400;
         byte[] bytesBuffer = new byte[stepLength];
@@ -163,6 +178,11 @@ public class XBreakpointDownload
                 }
                 nReadSize = 0;
             }
+            else
+            {
+                // 连接被提前关闭，重连后从已下载处继续
+                ReleaseRequest();
+            }
         }
         Debug.Log("Finish BreakpointDownload: " + uri);
         ReleaseRequest(true);
@@ -209,7 +229,7 @@ public class XBreakpointDownload
             try
             {
                 HttpWebRequest workRequest = (HttpWebRequest)WebRequest.Create(uri);
-                workRequest.AddRange((int)mDownloadedBytes);
+                workRequest.AddRange(mDownloadedBytes);
                 webResponse = workRequest.GetResponse();
                 reconnectRequest = workRequest;
             }

@@ -27,9 +27,12 @@ class XExtFile
 
         if (!string.IsNullOrEmpty(readWWW.error))
         {
+            readWWW.Dispose();
             return null;
         }
 
-        return readWWW.bytes;
+        byte[] bytes = readWWW.bytes;
+        readWWW.Dispose();
+        return bytes;
     }
 }

@@ -230,7 +230,7 @@ public class XExtLoader : MonoBehaviour
 
 
     /// <summary>
-    /// On a load error the coroutine stops and no result of this state is ever marked finished.
+    /// On a load error the coroutine stops and the waiting results are marked finished with no result.
     /// </summary>
     protected IEnumerator OnLoad(XExtLoadState loadState)
     {
@@ -240,6 +240,11 @@ public class XExtLoader : MonoBehaviour
         if (!String.IsNullOrEmpty(www.error))
         {
             Debug.LogError(www.error);
+            www.Dispose();
+            for (int i = 0; i < loadState.mLoadResults.Count; ++i)
+            {
+                loadState.mLoadResults[i].mFinished = true;
+            }
             yield break;
         }
 
@@ -272,6 +277,7 @@ public class XExtLoader : MonoBehaviour
         if (!String.IsNullOrEmpty(www.error))
         {
             Debug.LogError(www.error);
+            www.Dispose();
             yield break;
         }
 

@@ -532,11 +532,11 @@ public class XExtPersistentDataPathHelper
                 Directory.CreateDirectory(directoryName);
             }
 
-            // The stream is not in a using block, so if Write throws, the handle stays open until
-            // it is finalized.
-            FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write);
-            file.Write(data, offset, count);
-            file.Close();
+            using (FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write))
+            {
+                file.Write(data, offset, count);
+                file.Close();
+            }
             return true;
         }
         catch (FileNotFoundException e)
@@ -571,9 +571,11 @@ public class XExtPersistentDataPathHelper
                 Directory.CreateDirectory(directoryName);
             }
 
-            FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write);
-            file.WriteByte(data);
-            file.Close();
+            using (FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write))
+            {
+                file.WriteByte(data);
+                file.Close();
+            }
             return true;
         }
         catch (FileNotFoundException e)
@@ -604,12 +606,14 @@ public class XExtPersistentDataPathHelper
 
         try
         {
-            FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read);
-            var data = new byte[file.Length];
-            // Reads the whole file in one Read call and does not check the returned count.
-            file.Read(data, 0, data.Length);
-            file.Close();
-            return data;
+            using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                var data = new byte[file.Length];
+                // Reads the whole file in one Read call and does not check the returned count.
+                file.Read(data, 0, data.Length);
+                file.Close();
+                return data;
+            }
         }
         catch (FileNotFoundException e)
         {

@@ -728,7 +728,7 @@ public class XResUpdate
             float downloadProcess = 0;
             string savePath = XLauncher.Inst.mLostPath.mDocumentPath_NoPrefix + updateRequest.savePath;
             breakpointDownload.Download(updateRequest.downloadUrl, savePath);
-            while (breakpointDownload.mDownloadedBytes < breakpointDownload.mTotalBytes)
+            while (breakpointDownload.mDownloadedBytes < breakpointDownload.mTotalBytes && !breakpointDownload.IsDone)
             {
                 downloadProcess = (breakpointDownload.mTotalBytes > 0)
                     ? (float)(breakpointDownload.mDownloadedBytes / (double)breakpointDownload.mTotalBytes)
@@ -739,16 +739,16 @@ public class XResUpdate
                 yield return null;
             }
 
+            while (!breakpointDownload.IsDone)
+            {
+                yield return null;
+            }
+
             if (!string.IsNullOrEmpty(breakpointDownload.error))
             {
                 SetProgress(0, XExtTextIndexSetting.Inst.GetTextContentByStringKey("XResUpdate_6"));
                 callback(false, downloadError);
                 yield break;
-            }
-
-            while (!breakpointDownload.IsDone)
-            {
-                yield return null;
             }
 
             yield return new WaitForSeconds(0.2f);

@@ -15,6 +15,7 @@ public class EngineJobTests
             File.WriteAllText(Path.Combine(persistent, "test/tex.lost"), "{\"type\":\"Texture2D\",\"name\":\"test_tex\"}");
             File.WriteAllText(Path.Combine(persistent, "test/atlas.lost"), "{\"type\":\"GameObject\",\"name\":\"atlas\",\"components\":[{\"type\":\"UIAtlas\"}," +
                 "{\"type\":\"XMaterialPropertyRecorder\",\"mShaderName\":\"Unlit\",\"mPropHolders\":[{\"mPropertyType\":\"XType_Tex\",\"mPropertyName\":\"_MainTex\",\"mTexture\":\"test/tex.lost\"}]}]}");
+            File.WriteAllText(Path.Combine(persistent, "test/bare.lost"), File.ReadAllText(Path.Combine(persistent, "test/atlas.lost")).Replace("test/tex.lost", "test/missing.lost"));
             Sandbox.Run(persistent, LoadTwiceAndRecycle);
         }
     }
@@ -37,6 +38,10 @@ public class EngineJobTests
         XExtLoader.Inst.Recycle(second);
         Assert.True(texture == null);
         Assert.Null(second.mResult);
+
+        XExtLoadResult bare = XExtLoader.Inst.Load("test/bare.lost", XExtType.eExtType_Wordy);
+        Sandbox.Until(() => bare.mFinished);
+        Assert.Null(((GameObject)bare.mResult).GetComponent<UIAtlas>().spriteMaterial.GetTexture("_MainTex"));
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -63,6 +65,29 @@ public class LaunchTests
             string zip = Path.Combine(server.Root, "update/Android_1_2.zip");
             File.Move(zip, zip + ".away");
             Sandbox.Run(Support.Persistent(server.Port), RetryFailedDownload, zip);
+
+            using (RawServer raw = new RawServer(server.Root, FailAfterTheSize))
+            {
+                Support.Replace(Path.Combine(server.Root, "client_init.json"), server.Port + "/update/", raw.Port + "/update/");
+                Sandbox.Run(Support.Persistent(server.Port), Sandbox.ShowsPanel, "XResUpdate_6");
+                Sandbox.Run(Support.Persistent(server.Port), Sandbox.ShowsPanel, "XResUpdate_6");
+            }
+        }
+    }
+
+    /// <summary>The first GET gives the size, the second fails, and the ones after are reset midway.</summary>
+    static void FailAfterTheSize(Socket client, byte[] zip, int get)
+    {
+        if (get == 1)
+        {
+            RawServer.Reply(client, "500 Internal Server Error", 0, zip, 0, 0);
+            return;
+        }
+        RawServer.Reply(client, "200 OK", zip.Length, zip, 0, get == 0 ? zip.Length : 100);
+        if (get > 1)
+        {
+            Thread.Sleep(300);
+            client.LingerState = new LingerOption(true, 0);
         }
     }
 

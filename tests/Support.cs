@@ -39,6 +39,74 @@ public sealed class TestServer : IDisposable
     }
 }
 
+/// <summary>
+/// A loopback server for the update folder that answers each plain GET of a zip with the test's own
+/// reply (given the zip and how many such GETs came before), a ranged GET with the rest of the file,
+/// and any other GET with the whole file.
+/// </summary>
+public sealed class RawServer : IDisposable
+{
+    readonly TcpListener mListener = new TcpListener(IPAddress.Loopback, 0);
+    readonly StringBuilder mRequests = new StringBuilder();
+
+    public RawServer(string root, Action<Socket, byte[], int> zipReply)
+    {
+        mListener.Start();
+        new Thread(() => Serve(root, zipReply)) { IsBackground = true }.Start();
+    }
+
+    public int Port { get { return ((IPEndPoint)mListener.LocalEndpoint).Port; } }
+    public string Requests { get { lock (mRequests) return mRequests.ToString(); } }
+
+    void Serve(string root, Action<Socket, byte[], int> zipReply)
+    {
+        int zipGets = 0;
+        byte[] buffer = new byte[4096];
+        while (true)
+        {
+            Socket client;
+            try { client = mListener.AcceptSocket(); } catch (SocketException) { return; }
+            string head = string.Empty;
+            int read = 1;
+            while (!head.Contains("\r\n\r\n") && read > 0)
+            {
+                read = client.Receive(buffer);
+                head += Encoding.ASCII.GetString(buffer, 0, read);
+            }
+            lock (mRequests) mRequests.Append(head);
+            string path = head.Split(' ')[1];
+            byte[] file = File.ReadAllBytes(root + path);
+            int range = head.IndexOf("Range: bytes=");
+            if (range >= 0)
+            {
+                int start = int.Parse(head.Substring(range + 13).Split('-')[0]);
+                Reply(client, "206 Partial Content", file.Length - start, file, start, file.Length - start);
+            }
+            else if (path.EndsWith(".zip"))
+            {
+                zipReply(client, file, zipGets++);
+            }
+            else
+            {
+                Reply(client, "200 OK", file.Length, file, 0, file.Length);
+            }
+            client.Close();
+        }
+    }
+
+    /// <summary>Sends a reply that announces length bytes and sends count of them.</summary>
+    public static void Reply(Socket client, string status, int length, byte[] data, int offset, int count)
+    {
+        client.Send(Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n", status, length)));
+        client.Send(data, offset, count, SocketFlags.None);
+    }
+
+    public void Dispose()
+    {
+        mListener.Stop();
+    }
+}
+
 public static class Support
 {
     public static string Bin { get { return AppDomain.CurrentDomain.BaseDirectory; } }

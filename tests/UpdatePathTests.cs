@@ -127,7 +127,7 @@ public class UpdatePathTests
     }
 
     [Fact]
-    public void TooLittleSpaceAndABrokenZipStopTheUpdate()
+    public void TooLittleSpaceAnUnwritableFileAndABrokenZipStopTheUpdate()
     {
         using (TestServer server = new TestServer())
         {
@@ -137,6 +137,11 @@ public class UpdatePathTests
             Sandbox.Run(Support.Persistent(server.Port), NotEnoughSpace);
 
             File.WriteAllText(info, good);
+            string blocked = Support.Persistent(server.Port);
+            File.WriteAllText(Path.Combine(blocked, "real_version.txt"), "1");
+            Directory.CreateDirectory(Path.Combine(blocked, "update/bundle_version.txt"));
+            Sandbox.Run(blocked, BrokenZip);
+
             byte[] broken = new byte[141];
             File.WriteAllBytes(Path.Combine(server.Root, "update/Android_1_2.zip"), broken);
             Sandbox.Run(Support.Persistent(server.Port), BrokenZip);
@@ -177,6 +182,13 @@ public class UpdatePathTests
             Assert.Equal(0, Support.RunPlayer(persistent, new StringBuilder()));
             Assert.Equal(1, Support.Count(server.Output, "bytes=100-"));
             Assert.Equal("1.0.2", File.ReadAllText(Path.Combine(persistent, "update/bundle_version.txt")));
+
+            using (RawServer raw = new RawServer(server.Root, (client, file, get) => RawServer.Reply(client, "200 OK", file.Length, file, 0, 100)))
+            {
+                Support.Replace(Reply(server), server.Port + "/update/", raw.Port + "/update/");
+                Sandbox.Run(Support.Persistent(server.Port), RunToEnd);
+                Assert.Contains("Range: bytes=100-", raw.Requests);
+            }
         }
     }
 
