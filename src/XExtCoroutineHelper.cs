@@ -17,7 +17,7 @@ public class XExtCoroutineHelper
 					go = new GameObject("XCoroutineHelper");
 				}
 
-				mCo = go.AddComponent<MonoBehaviour>();
+				mCo = go.AddComponent<XExtCoroutineBehaviour>();
 			}
 			return mCo;
 		}
