@@ -35,8 +35,9 @@ public class XExtLoading : MonoBehaviour
     }
 
     /// <summary>
-    /// A new texture is accepted only when none is shown yet or the screen is set up. Otherwise it
-    /// is returned at once, so a late load after Close or Unload is dropped.
+    /// A new texture is accepted only when none is shown yet or the screen is set up. Otherwise, or
+    /// once this screen is destroyed, it is returned at once, so a late load after Close or
+    /// destroy is dropped.
     /// </summary>
     private IEnumerator CoLoadLoadingTexture(string loadingImgPath)
     {
@@ -48,7 +49,7 @@ public class XExtLoading : MonoBehaviour
             yield return null;
         }
 
-        if (mLoadingTexture == null || mSetup)
+        if (this != null && (mLoadingTexture == null || mSetup))
         {
             SetBgTexture(newTexture);
         }
@@ -84,6 +85,12 @@ public class XExtLoading : MonoBehaviour
         if (newLoadingTexture != null && newLoadingTexture.mFinished && newLoadingTexture.mResult != null)
         {
             mBgTexture.mainTexture = (Texture)newLoadingTexture.mResult;
+        }
+        else if (mLoadingTexture != null)
+        {
+            // 新图没载成功，保留旧图
+            XExtLoader.Inst.Recycle(newLoadingTexture);
+            return;
         }
 
         if (mLoadingTexture != null)
