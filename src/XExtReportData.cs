@@ -76,8 +76,7 @@ public class XExtReportData
 
     #region for BI message
     /// <summary>
-    /// Builds "key=value&amp;key=value" for the BI endpoint. Values are not escaped here;
-    /// CoReportBIData escapes the whole URL.
+    /// Builds "key=value&amp;key=value" for the BI endpoint, each value escaped here.
     /// </summary>
     public string GetBIData()
     {
@@ -94,12 +93,15 @@ public class XExtReportData
         var jc = new AndroidJavaClass("com.vortex.lost.helper.LostHelper");
         osversion = "Android_" + jc.CallStatic<string>("GetOSVersion");
         imei ="Android"+ jc.CallStatic<string>("GetIMEI");
+        jc.Dispose();
         if (XExtRemoteSetting.Inst.PlatformName.StartsWith("japan"))
         {
             var player = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
             var unityPlayer = player.GetStatic<AndroidJavaObject>("currentActivity");
             idfa = unityPlayer.Call<string>("GetAdvertiseId");
             channel = unityPlayer.Call<string>("GetAppMetaData", "ELMERO_CHANNEL");
+            unityPlayer.Dispose();
+            player.Dispose();
         }
         adid = com.adjust.sdk.Adjust.getAdid();
 
@@ -148,12 +150,12 @@ public class XExtReportData
             {
                 if (IsStart)
                 {
-                    bod += string.Format("{0}={1}", k, val);
+                    bod += string.Format("{0}={1}", k, Uri.EscapeDataString(val));
                     IsStart = false;
                 }
                 else
                 {
-                    bod += string.Format("&{0}={1}", k, val);
+                    bod += string.Format("&{0}={1}", k, Uri.EscapeDataString(val));
                 }
 
             }

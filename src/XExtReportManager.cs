@@ -250,10 +250,8 @@ public class XExtReportManager
 
     public static IEnumerator CoReportBIData(string strData)
     {
-        string strUrl = mBIUrl + strData;
-        // The whole URL is escaped after assembly. EscapeUriString keeps '?', '&' and '=' so the
-        // field separators survive.
-        strUrl = System.Uri.EscapeUriString(strUrl);
+        // GetBIData has escaped each value; the address itself is escaped here.
+        string strUrl = System.Uri.EscapeUriString(mBIUrl) + strData;
 
         Debug.Log(string.Format("发送BI埋点, {0}", strUrl));
 
