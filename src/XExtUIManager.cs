@@ -187,6 +187,7 @@ public partial class XExtUIManager {
 				// Each atlas gets one reference for this window, whether this coroutine loads it
 				// or finds it already shared.
 				atlasRef.AddRef();
+				openState.mPreloadAtlasDict.Add(filename);
 			}
 			else {
 				if (atlasRef.mAtlas == null) {
@@ -195,6 +196,7 @@ public partial class XExtUIManager {
 					waitLoadAtlasRefs.Add(atlasRef);
 				}
 				atlasRef.AddRef();
+				openState.mPreloadAtlasDict.Add(atlasRef.mAtlasName);
 			}
 		}
 
@@ -262,8 +264,10 @@ public partial class XExtUIManager {
 						atlasDict[atlasName] = atlasRef.mAtlas;
 						atlas = atlasRef.mAtlas;
 						// HashSet.Add skips duplicates, so each atlas is recorded once per window,
-						// and no extra reference is taken here.
-						openState.mPreloadAtlasDict.Add(atlasName);
+						// and a reference is taken here only for an atlas the window does not hold.
+						if (openState.mPreloadAtlasDict.Add(atlasName)) {
+							atlasRef.AddRef();
+						}
 					}
 					sprite.atlas = atlas;
 				}
