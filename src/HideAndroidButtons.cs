@@ -29,6 +29,7 @@ public class HideAndroidButtons : MonoBehaviour
 	{		
 		AndroidJavaClass unityPlayer = new AndroidJavaClass ("com.vortex.lost.helper.LostHelper");
 		unityPlayer.CallStatic ("HideAndroidButton");
+		unityPlayer.Dispose ();
 	}
 	
 	private void OnDestroy()

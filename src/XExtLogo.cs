@@ -129,8 +129,11 @@ public class XExtLogo : MonoBehaviour
 
     private void FadeOut()
     {
-        // The flag is set on the first frame in this state; the end time from SetFadeOut is not
-        // waited on here.
+        if (Time.time < mStateEndTime)
+        {
+            return;
+        }
+
         mStateFlags[(int)XExtLogoState.eState_FadeOut] = true;
     }
 

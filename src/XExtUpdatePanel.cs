@@ -49,6 +49,7 @@ public class XExtUpdatePanel : MonoBehaviour
 		mRetryBtn.SetActive(false);
 		mGotoBtn.SetActive(false);
 		mRebootBtn.SetActive(false);
+		mApkPath = null;
 
 		mTitle.text = XExtTextIndexSetting.Inst.GetTextContentByStringKey("XExtUpdatePanel_9");
 

@@ -651,7 +651,7 @@ public class XLauncher : MonoBehaviour
 				break;
 			}
 			
-			sb.AppendFormat("{0}:{1} at {2}:{3}-{4}\n", frame.GetType(), frame.GetMethod(), frame.GetFileName(), frame.GetFileLineNumber(), frame.GetFileColumnNumber());
+			sb.AppendFormat("{0}:{1} at {2}:{3}-{4}\n", frame.GetMethod().DeclaringType, frame.GetMethod(), frame.GetFileName(), frame.GetFileLineNumber(), frame.GetFileColumnNumber());
 		}
 		
 		return sb.ToString();
