@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -53,8 +54,18 @@ public class LaunchTests
         {
             Assert.Equal(0, Support.RunPlayer(Support.Persistent(server.Port, "japan_test"), new StringBuilder()));
             Assert.Contains("GET /bi?appid=YOUR_BI_APP_ID_ANDROID&ip=", server.Output);
-            Assert.Contains("&action=Launch&v1=%7Bver:1,", server.Output);
+            Assert.Contains("&action=Launch&v1=%7Bver%3A1%2C", server.Output);
+
+            Sandbox.Run(Support.Persistent(server.Port, "japan_test"), ReportAValueWithSeparators);
+            Assert.Contains("&action=Launch&v1=%7Bnote%3Aa%26b%3Dc%7D&", server.Output);
         }
+    }
+
+    static void ReportAValueWithSeparators()
+    {
+        Sandbox.Until(Program.LauncherEnded);
+        XExtReportManager.ReportData(XExtActionType.Launch, new Dictionary<string, object> { { "note", "a&b=c" } }, true);
+        Host.Run(() => false, 1);
     }
 
     [Fact]

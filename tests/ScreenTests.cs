@@ -72,12 +72,15 @@ public class ScreenTests
         Host.Frame();
         Assert.Empty(manager.mUIs);
         Assert.True(panel == null);
+        Assert.NotNull(manager.GetAtlas("common.lost"));
     }
 
     [Fact]
     public void LoadingScreenRotatesBackgroundsAndRaisesProgressAtMostOneASecond()
     {
-        Sandbox.Run(Support.Persistent(Support.ClosedPort()), RunLoadingScreen);
+        string data = Support.TempDir();
+        Support.CopyDir(Path.Combine(Support.Bin, "StreamingAssets"), data);
+        Sandbox.Run(Support.Persistent(Support.ClosedPort()), RunLoadingScreen, data, data);
     }
 
     static void RunLoadingScreen()
@@ -108,6 +111,27 @@ public class ScreenTests
 
         Sandbox.Until(() => background.mainTexture.name != first, 5);
         Assert.True(watch.Elapsed.TotalSeconds >= 2.9, watch.Elapsed.ToString());
+
+        // A background that fails to load leaves the shown one in place.
+        Texture shown = background.mainTexture;
+        string[] images = Directory.GetFiles(Path.Combine(Sandbox.Data, "Android/UITexture/loading"));
+        foreach (string image in images) File.Move(image, image + ".away");
+        loading.Load();
+        Host.Run(() => false, 0.5);
+        Assert.True(shown != null && background.mainTexture == shown);
+
+        // One that ends after the screen is destroyed is given back.
+        foreach (string image in images) File.Move(image + ".away", image);
+        GameObject.Destroy(loading.gameObject);
+        Host.Frame();
+        loading.Load();
+        XExtLoadResult bg1 = XExtLoader.Inst.Load("UITexture/loading/loading_bg1.lost", XExtType.eExtType_Singleton);
+        XExtLoadResult bg2 = XExtLoader.Inst.Load("UITexture/loading/loading_bg2.lost", XExtType.eExtType_Singleton);
+        Host.Run(() => false, 0.5);
+        Texture texture1 = (Texture)bg1.mResult, texture2 = (Texture)bg2.mResult;
+        XExtLoader.Inst.Recycle(bg1);
+        XExtLoader.Inst.Recycle(bg2);
+        Assert.True(texture1 == null && texture2 == null);
     }
 
     [Fact]
@@ -134,8 +158,7 @@ public class ScreenTests
         Assert.False(label.gameObject.activeSelf);
 
         logo.SetFadeOut();
-        Host.Frame();
-        Assert.True(logo.GetFlag(XExtLogo.XExtLogoState.eState_FadeOut));
+        Sandbox.Until(() => logo.GetFlag(XExtLogo.XExtLogoState.eState_FadeOut), 2);
     }
 
     [Fact]
