@@ -187,7 +187,6 @@ public partial class XExtUIManager {
 				// Each atlas gets one reference for this window, whether this coroutine loads it
 				// or finds it already shared.
 				atlasRef.AddRef();
-				openState.mPreloadAtlasDict.Add(filename);
 			}
 			else {
 				if (atlasRef.mAtlas == null) {
@@ -196,8 +195,9 @@ public partial class XExtUIManager {
 					waitLoadAtlasRefs.Add(atlasRef);
 				}
 				atlasRef.AddRef();
-				openState.mPreloadAtlasDict.Add(atlasRef.mAtlasName);
 			}
+			// Recorded so that DestroyUI releases the reference taken above.
+			openState.mPreloadAtlasDict.Add(atlasRef.mAtlasName);
 		}
 
 		if (loadResults.Count > 0) {
