@@ -27,9 +27,9 @@ public class HideAndroidButtons : MonoBehaviour
 	
 	private void TurnImmersiveModeOn()
 	{		
-		AndroidJavaClass unityPlayer = new AndroidJavaClass ("com.vortex.lost.helper.LostHelper");
-		unityPlayer.CallStatic ("HideAndroidButton");
-		unityPlayer.Dispose ();
+		AndroidJavaClass lostHelper = new AndroidJavaClass ("com.vortex.lost.helper.LostHelper");
+		lostHelper.CallStatic ("HideAndroidButton");
+		lostHelper.Dispose ();
 	}
 	
 	private void OnDestroy()

@@ -124,20 +124,20 @@ public class XAndroidDllLoader : MonoBehaviour
     public string GetDllPath(string path)
     {
         path = EscapeUriString(path);
-        string PathNoPrefix = mDocumentPath_NoPrefix + path;
-        string Path = mDocumentPath + path;
+        string dllPathNoPrefix = mDocumentPath_NoPrefix + path;
+        string dllPath = mDocumentPath + path;
 
-        if (!File.Exists(PathNoPrefix))
+        if (!File.Exists(dllPathNoPrefix))
         {
-            PathNoPrefix = mDocumentPath_NoPrefix + "update/" + path;
-            Path = mDocumentPath + "update/" + path;
+            dllPathNoPrefix = mDocumentPath_NoPrefix + "update/" + path;
+            dllPath = mDocumentPath + "update/" + path;
 
-            if (!File.Exists(PathNoPrefix))
+            if (!File.Exists(dllPathNoPrefix))
             {
-                Path = Application.streamingAssetsPath + "/Android/" + path;
+                dllPath = Application.streamingAssetsPath + "/Android/" + path;
             }
         }
-        return Path;
+        return dllPath;
     }
 
     public string EscapeUriString(string uri)
@@ -152,13 +152,11 @@ public class XAndroidDllLoader : MonoBehaviour
 
     public static Type GetAssemblyType(string typeName)
     {
-        Type mLostPlanetType = null;
         if (mLostPlanetAssembly == null)
         {
             return null;
         }
 
-        mLostPlanetType = mLostPlanetAssembly.GetType(typeName);
-        return mLostPlanetType;
+        return mLostPlanetAssembly.GetType(typeName);
     }
 }

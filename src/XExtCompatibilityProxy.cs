@@ -81,10 +81,10 @@ public class XExtCompatibilityProxy
 
                 foreach (FileInfo fileInfo in fileInfoArray)
                 {
-                    FileStream streamReader = fileInfo.OpenRead();
-                    byte[] textBuffer = new byte[streamReader.Length];
-                    streamReader.Read(textBuffer, 0, textBuffer.Length);
-                    streamReader.Close();
+                    FileStream fileStream = fileInfo.OpenRead();
+                    byte[] textBuffer = new byte[fileStream.Length];
+                    fileStream.Read(textBuffer, 0, textBuffer.Length);
+                    fileStream.Close();
                     XExtReportManager.ReportCrash(string.Empty, Encoding.UTF8.GetString(textBuffer));
                 }
 

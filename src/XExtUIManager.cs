@@ -222,11 +222,11 @@ public partial class XExtUIManager {
 
 		// The window prefab is instanced only after all its textures and preload atlases are
 		// ready, because the Restore steps below bind to them.
-		XExtLoadResult result2 = XExtLoader.Inst.Load(path, XExtType.eExtType_Instantiate);
-		while (!result2.mFinished) {
+		XExtLoadResult uiResult = XExtLoader.Inst.Load(path, XExtType.eExtType_Instantiate);
+		while (!uiResult.mFinished) {
 			yield return null;
 		}
-		GameObject uiObj = (GameObject)result2.mResult;
+		GameObject uiObj = (GameObject)uiResult.mResult;
 		uiObj.name = openState.mName;
 		openState.mIsLoading = false;
 

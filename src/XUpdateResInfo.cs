@@ -38,14 +38,14 @@ public class XUpdateResInfo
     	
     	// Fields are comma separated key:value pairs, e.g. "amount:3,size:1024" gives amount 3 and
     	// size 1024.
-    	string[] tmp1 = text.Split( new char[]{','} );
-    	foreach( var t in tmp1 )
+    	string[] pairs = text.Split( new char[]{','} );
+    	foreach( var pair in pairs )
     	{
-    		string[] tmp2 = t.Split( new char[]{':'} );
+    		string[] keyValue = pair.Split( new char[]{':'} );
 			// A pair holding no colon or more than one is skipped; a repeated key makes Add throw.
-			if (tmp2.Length == 2)
+			if (keyValue.Length == 2)
             { 
-                ret.Add( tmp2[0], tmp2[1] );
+                ret.Add( keyValue[0], keyValue[1] );
 			}
     	}
     	
