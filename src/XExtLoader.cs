@@ -119,7 +119,7 @@ public class XExtLoader : MonoBehaviour
     {
         // States are copied first because RecycleLoadState removes entries from mLoadingStates
         // while iterating would still be in progress.
-        IDictionaryEnumerator itor = (IDictionaryEnumerator)mLoadingStates.GetEnumerator();
+        IDictionaryEnumerator itor = mLoadingStates.GetEnumerator();
         List<XExtLoadState> loadStates = new List<XExtLoadState>();
         while (itor.MoveNext())
         {
@@ -303,7 +303,7 @@ public class XExtLoader : MonoBehaviour
         state.mResList.mKeys = new string[resColl.Count];
         state.mTotalCount = resColl.Count;
 
-        IDictionaryEnumerator itor = (IDictionaryEnumerator)resColl.GetEnumerator();
+        IDictionaryEnumerator itor = resColl.GetEnumerator();
         // Keeps at most WORK_COUNT loads running and tops up each frame. With 120 paths, 50 start
         // in the first frame. An empty collection skips the loop. A dependency that never finishes
         // keeps this loop waiting.
@@ -470,7 +470,7 @@ public class XExtLoader : MonoBehaviour
         else
         {
             // Without a renderer an NGUI UIAtlas is expected, and only the first material is used.
-            UIAtlas atlas = (UIAtlas)go.GetComponent<UIAtlas>();
+            UIAtlas atlas = go.GetComponent<UIAtlas>();
             if (atlas == null)
             {
                 Debug.LogError(String.Format("{0} has no UIAtlas", go.name));

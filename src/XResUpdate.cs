@@ -776,7 +776,7 @@ public class XResUpdate
                     XAsyncZip zip = new XAsyncZip();
                     zip.asyncExtractZipProgress_ += ((long extractZipFileCount, long zipFileCount) =>
                     {
-                        float progress = (float)(extractZipFileCount / (float)zipFileCount);
+                        float progress = extractZipFileCount / (float)zipFileCount;
                         progress = progressStart[i] + (progressEnd[i] - progressStart[i]) * progress;
                         SetProgress(progress, string.Format(XExtTextIndexSetting.Inst.GetTextContentByStringKey("XResUpdate_3"), progress * 100));
                     });
