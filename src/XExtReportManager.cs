@@ -436,7 +436,7 @@ public class XExtReportManager
 
         // After three failures, isRunning goes false, which stops both queued and immediate
         // reporting.
-        if (errorCnt >= 3)
+        if (errorCnt >= maxTryCnt)
         {
             isRunning = false;
             Debug.Log(string.Format("Too much report error. url may error ==> {0} err(s): {1}", url, errStr));
