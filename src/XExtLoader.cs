@@ -581,7 +581,6 @@ public class XExtLoader : MonoBehaviour
     public object GetInstResult(XExtLoadState loadState)
     {
         // Gives null if the main asset is not a GameObject.
-        GameObject obj = GameObject.Instantiate((UnityEngine.Object)loadState.mSingletonResult) as GameObject;
-        return obj;
+        return GameObject.Instantiate((UnityEngine.Object)loadState.mSingletonResult) as GameObject;
     }
 }

@@ -181,8 +181,7 @@ public class XExtRemoteSetting
         }
         try
         {
-            var logUrl = jsonData["logUrl"].ToString();
-            ReportDefaultUrl = logUrl;
+            ReportDefaultUrl = jsonData["logUrl"].ToString();
         }
         catch
         {
@@ -209,8 +208,6 @@ public class XExtRemoteSetting
     /// </summary>
     public static string GetLoginName(string userId)
     {
-        int mainQdCode = GetMainQdCode();
-        string loginName = string.Format("{0}_{1}", mainQdCode, userId);
-        return loginName;
+        return string.Format("{0}_{1}", GetMainQdCode(), userId);
     }
 }

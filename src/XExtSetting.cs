@@ -216,8 +216,7 @@ public class XExtLostPath
 
     public string GetResourcesPath(string path)
     {
-        string filePath = GetPath(path, ResourceType.Resources);
-        return filePath;
+        return GetPath(path, ResourceType.Resources);
     }
 
     public string GetResourcesPath_NoPrefix(string path)
@@ -227,8 +226,7 @@ public class XExtLostPath
 
     public string GetSettingPath(string path)
     {
-        string filePath = GetPath(path, ResourceType.Setting);
-        return filePath;
+        return GetPath(path, ResourceType.Setting);
     }
 
     public string GetSettingPath_NoPrefix(string path)
@@ -238,8 +236,7 @@ public class XExtLostPath
 
     public string GetLuaPath(string path)
     {
-        string filePath = GetPath(path, ResourceType.Lua);
-        return filePath;
+        return GetPath(path, ResourceType.Lua);
     }
 
     public string GetLuaPath_NoPrefix(string path)

@@ -504,20 +504,12 @@ public class XLauncher : MonoBehaviour
 
 	public static int GetMainQdCode()
 	{
-		int qd_code = 0;
-
-		qd_code = XExtRemoteSetting.GetMainQdCode();
-
-		return qd_code;
+		return XExtRemoteSetting.GetMainQdCode();
 	}
 
 	public static int GetSubQdCode()
 	{
-		int qd_code = 0;
-
-		qd_code = XExtRemoteSetting.GetSubQdCode();
-
-		return qd_code;
+		return XExtRemoteSetting.GetSubQdCode();
 	}
 
 	public static string GetNodePath(Transform node, Transform root = null)

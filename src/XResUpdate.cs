@@ -189,7 +189,6 @@ public class XResUpdate
 
     public static string LoadFromDocumentToString(string filename)
     {
-        string text = null;
         if (!File.Exists(XLauncher.Inst.mLostPath.mDocumentPath_NoPrefix + filename))
         {
             return null;
@@ -201,8 +200,7 @@ public class XResUpdate
             return null;
         }
 
-        text = Encoding.UTF8.GetString(bytes);
-        return text;
+        return Encoding.UTF8.GetString(bytes);
     }
 
     private void MoveDocument(string from, string to)
