@@ -690,14 +690,13 @@ public class XResUpdate
         // make pigress range
         long lastDownloadBytes = 0;
         long curMaxDownloadBytes = 0;
-        for (int i = 0; i != mUpdateList.Count; )
+        for (int i = 0; i != mUpdateList.Count; ++i)
         {
             var updateRequest = mUpdateList[i];
             curMaxDownloadBytes += updateRequest.downloadSize;
             progressStart[i] = (float)(lastDownloadBytes / (double)totalSize);
             progressEnd[i] = (float)(curMaxDownloadBytes / (double)totalSize);
             lastDownloadBytes = curMaxDownloadBytes;
-            ++i;
         }
 
         for (int i = 0; i != mUpdateList.Count; ++i)
