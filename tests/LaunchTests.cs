@@ -56,7 +56,7 @@ public class LaunchTests
             Assert.Contains("GET /bi?appid=YOUR_BI_APP_ID_ANDROID&ip=", server.Output);
             Assert.Contains("&action=Launch&v1=%7Bver%3A1%2C", server.Output);
 
-            Sandbox.Run(Support.Persistent(server.Port, "japan_test"), ReportAValueWithSeparators);
+            Sandbox.Run(Support.Persistent(server.Port, "japan_test"), ReportAValueWithSeparators, server: server);
             Assert.Contains("&action=Launch&v1=%7Bnote%3Aa%26b%3Dc%7D&", server.Output);
         }
     }
@@ -65,7 +65,7 @@ public class LaunchTests
     {
         Sandbox.Until(Program.LauncherEnded);
         XExtReportManager.ReportData(XExtActionType.Launch, new Dictionary<string, object> { { "note", "a&b=c" } }, true);
-        Host.Run(() => false, 1);
+        Sandbox.Until(() => Sandbox.Server.Output.Contains("&v1=%7Bnote"));
     }
 
     [Fact]

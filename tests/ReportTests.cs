@@ -17,7 +17,7 @@ public class ReportTests
         using (TestServer server = new TestServer())
         {
             string persistent = Support.Persistent(server.Port);
-            Sandbox.Run(persistent, QueueAndSave);
+            Sandbox.Run(persistent, QueueAndSave, server: server);
             Assert.Equal(2, Posts(server, "error").Length);
             Assert.Equal(15, Support.Count(Posts(server, "error")[0], "\"at\":\"error\""));
             Assert.Equal(5, Support.Count(Posts(server, "error")[1], "\"at\":\"error\""));
@@ -25,7 +25,7 @@ public class ReportTests
             Assert.Empty(Posts(server, "login_server"));
             Assert.Contains("\"at\":\"login_server\"", File.ReadAllText(Path.Combine(persistent, "report_data.txt")));
 
-            Sandbox.Run(persistent, SendSaved);
+            Sandbox.Run(persistent, SendSaved, server: server);
             Assert.Single(Posts(server, "login_server"));
             Assert.False(File.Exists(Path.Combine(persistent, "report_data.txt")));
         }
@@ -38,7 +38,7 @@ public class ReportTests
         {
             XExtReportManager.ReportError("failure " + i, "at nowhere");
         }
-        Host.Run(() => false, 7);
+        Sandbox.Until(() => Posts(Sandbox.Server, "error").Length >= 2);
         Application.internetReachability = NetworkReachability.ReachableViaCarrierDataNetwork;
         XExtReportManager.ReportData(XExtActionType.LoginServerStart);
         Host.Run(() => false, 1);
@@ -48,7 +48,7 @@ public class ReportTests
     static void SendSaved()
     {
         Sandbox.Until(Program.LauncherEnded);
-        Host.Run(() => false, 1);
+        Sandbox.Until(() => Posts(Sandbox.Server, "login_server").Length > 0);
     }
 
     [Fact]
@@ -56,7 +56,7 @@ public class ReportTests
     {
         using (TestServer server = new TestServer())
         {
-            Sandbox.Run(Support.Persistent(server.Port), CallGameFacing);
+            Sandbox.Run(Support.Persistent(server.Port), CallGameFacing, server: server);
             Assert.Single(Posts(server, "serverlist_succeed"));
             Assert.Single(Posts(server, "server_list_btn"));
             Assert.Contains("\"at\":\"select_server\",\"msg\":\"select_sid=3\"", server.Output);
@@ -74,7 +74,8 @@ public class ReportTests
         XExtReportManager.OnSelectServer(3);
         XExtReportManager.OnConnectServer(3, "abc", 1);
         Assert.True(XExtReportManager.ReportData("NoSuchAction", true));
-        Host.Run(() => false, 1);
+        string[] sent = { "serverlist_succeed", "server_list_btn", "select_server", "connect_server" };
+        Sandbox.Until(() => Array.TrueForAll(sent, action => Posts(Sandbox.Server, action).Length > 0));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>The stand-in game server on a free loopback port, serving a copy of its default folder.</summary>
-public sealed class TestServer : IDisposable
+public sealed class TestServer : MarshalByRefObject, IDisposable
 {
     readonly Process mProcess;
     readonly StringBuilder mOutput = new StringBuilder();
@@ -167,7 +167,8 @@ public static class Support
     public static int RunPlayer(string persistent, StringBuilder output)
     {
         Process process = Mono("Player.exe", persistent, output);
-        Assert.True(process.WaitForExit(120000), output.ToString());
+        bool exited = process.WaitForExit(120000);
+        lock (output) Assert.True(exited, output.ToString());
         process.WaitForExit();
         return process.ExitCode;
     }
@@ -218,8 +219,10 @@ public class Sandbox : MarshalByRefObject
 {
     /// <summary>The data handed to the scenario.</summary>
     public static string Data;
+    /// <summary>The test's game server, for a scenario that waits until what it sent has arrived.</summary>
+    public static TestServer Server;
 
-    public static void Run(string persistent, Action scenario, string data = null, string streamingAssets = null)
+    public static void Run(string persistent, Action scenario, string data = null, string streamingAssets = null, TestServer server = null)
     {
         AppDomainSetup setup = new AppDomainSetup();
         setup.ApplicationBase = Support.Bin;
@@ -227,7 +230,7 @@ public class Sandbox : MarshalByRefObject
         try
         {
             Sandbox remote = (Sandbox)domain.CreateInstanceAndUnwrap(typeof(Sandbox).Assembly.FullName, typeof(Sandbox).FullName);
-            remote.Execute(persistent, streamingAssets ?? Path.Combine(Support.Bin, "StreamingAssets"), scenario, data);
+            remote.Execute(persistent, streamingAssets ?? Path.Combine(Support.Bin, "StreamingAssets"), scenario, data, server);
         }
         finally
         {
@@ -235,11 +238,12 @@ public class Sandbox : MarshalByRefObject
         }
     }
 
-    public void Execute(string persistent, string streamingAssets, Action scenario, string data)
+    public void Execute(string persistent, string streamingAssets, Action scenario, string data, TestServer server)
     {
         try
         {
             Data = data;
+            Server = server;
             Program.Setup(persistent, streamingAssets);
             Application.LoadLevel(0);
             scenario();
